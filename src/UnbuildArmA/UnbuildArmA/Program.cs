@@ -39,14 +39,14 @@ namespace UnbuildArmA
                 }
             }
 
-            string ca_dir = workDir + @"\ca";
+            string ca_dir = workDir + Path.DirectorySeparatorChar + "ca";
 
-            string[] ca_dirs = ca_dir.Split('\\');
+            string[] ca_dirs = ca_dir.Split(Path.DirectorySeparatorChar);
             string dirsTot = "";
             // Create the output directory tree
             for (int i = 1; i < ca_dirs.GetLength(0); i++)
             {
-                dirsTot += @"\" + ca_dirs[i];
+                dirsTot += Path.DirectorySeparatorChar + ca_dirs[i];
 
                 if (!Directory.Exists(ca_dirs[0] + dirsTot))
                 {
@@ -61,7 +61,7 @@ namespace UnbuildArmA
             }
 
             string[] pbo_exceptions = File.ReadAllLines("exceptions.txt");
-            string[] pboFiles = Directory.GetFiles(ArmADir + @"\Addons");
+            string[] pboFiles = Directory.GetFiles(ArmADir + Path.DirectorySeparatorChar + "Addons");
 
             foreach (string pbo in pboFiles)
             {
@@ -78,8 +78,8 @@ namespace UnbuildArmA
                     extractor.Start();
                     extractor.WaitForExit();
 
-                    string[] pboPrefix = File.ReadAllLines(pbo.Substring(0, (pbo.Length - 4)) + @"\$PBOPREFIX$");
-                    File.Delete(pbo.Substring(0, (pbo.Length - 4)) + @"\$PBOPREFIX$");
+                    string[] pboPrefix = File.ReadAllLines(pbo.Substring(0, (pbo.Length - 4)) + Path.DirectorySeparatorChar + "$PBOPREFIX$");
+                    File.Delete(pbo.Substring(0, (pbo.Length - 4)) + Path.DirectorySeparatorChar + "$PBOPREFIX$");
 
                     unRapDir((pbo.Substring(0, (pbo.Length - 4))), pboPrefix[0], workDir);
                 }
@@ -132,7 +132,7 @@ namespace UnbuildArmA
         {
             foreach (string sk in subkeys)
             {
-                if (sk == findkey)
+                if (sk.ToLower() == findkey.ToLower())
                 {
                     return true;
                 }
@@ -167,23 +167,23 @@ namespace UnbuildArmA
             foreach (string ldir in dirs)
             {
                 // Ignore prefix parts that would lead out of the output folder
-                if (!isInsideDir(baseDir, moveDir + @"\" + ldir))
+                if (!isInsideDir(baseDir, moveDir + Path.DirectorySeparatorChar + ldir))
                 {
                     continue;
                 }
 
-                if (!Directory.Exists(moveDir + @"\" + ldir))
+                if (!Directory.Exists(moveDir + Path.DirectorySeparatorChar + ldir))
                 {
-                    Directory.CreateDirectory(moveDir + @"\" + ldir);
+                    Directory.CreateDirectory(moveDir + Path.DirectorySeparatorChar + ldir);
                 }
 
-                moveDir = moveDir + @"\" + ldir;
+                moveDir = moveDir + Path.DirectorySeparatorChar + ldir;
             }
 
             string[] sourceF = Directory.GetFiles(tgtDir);
             Console.WriteLine(tgtDir);
-            File.Copy("unRap.exe", tgtDir + "\\unRap.exe", true);
-            File.Copy("rapTypes.txt", tgtDir + "\\rapTypes.txt", true);
+            File.Copy("unRap.exe", tgtDir + Path.DirectorySeparatorChar + "unRap.exe", true);
+            File.Copy("rapTypes.txt", tgtDir + Path.DirectorySeparatorChar + "rapTypes.txt", true);
 
             foreach (string fname in sourceF)
             {
@@ -197,7 +197,7 @@ namespace UnbuildArmA
                 {
                     Process rapper = new Process();
                     rapper.EnableRaisingEvents = false;
-                    rapper.StartInfo.FileName = (tgtDir + "\\unRap.exe");
+                    rapper.StartInfo.FileName = (tgtDir + Path.DirectorySeparatorChar + "unRap.exe");
                     rapper.StartInfo.Arguments = "\"" + fname + "\" -nc";
                     rapper.StartInfo.WorkingDirectory = tgtDir;
                     rapper.StartInfo.CreateNoWindow = true;
@@ -213,16 +213,16 @@ namespace UnbuildArmA
 
                         if (filetype != "bin" && filetype != "cpp")
                         {
-                            File.Copy((fileDir + fileMName + ".cpp"), (moveDir + @"\" + fileMName + "." + filetype), true);
+                            File.Copy((fileDir + fileMName + ".cpp"), (moveDir + Path.DirectorySeparatorChar + fileMName + "." + filetype), true);
                         }
                         else
                         {
-                            File.Copy((fileDir + fileMName + ".cpp"), (moveDir + @"\" + fileMName + ".cpp"), true);
+                            File.Copy((fileDir + fileMName + ".cpp"), (moveDir + Path.DirectorySeparatorChar + fileMName + ".cpp"), true);
                         }
                     }
                     else
                     {
-                        File.Copy(fname, (moveDir + @"\" + fileMName + "." + filetype), true);
+                        File.Copy(fname, (moveDir + Path.DirectorySeparatorChar + fileMName + "." + filetype), true);
                     }
                 }
             }
@@ -252,8 +252,8 @@ namespace UnbuildArmA
 
         private static bool isInsideDir(string baseDir, string path)
         {
-            string fullBase = Path.GetFullPath(baseDir + @"\");
-            string fullPath = Path.GetFullPath(path) + @"\";
+            string fullBase = Path.GetFullPath(baseDir + Path.DirectorySeparatorChar);
+            string fullPath = Path.GetFullPath(path) + Path.DirectorySeparatorChar;
             return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
         }
 
@@ -279,19 +279,19 @@ namespace UnbuildArmA
 
         static string getFileName(string fileName)
         {
-            char[] div = { '\\' };
+            char[] div = { Path.DirectorySeparatorChar };
             string[] tmpFileName = fileName.Split(div);
             return tmpFileName[tmpFileName.GetLength(0) - 1];
         }
 
         static string getFileDir(string fileName)
         {
-            char[] div = { '\\' };
+            char[] div = { Path.DirectorySeparatorChar };
             string[] tmpFileName = fileName.Split(div); ;
             string tmpDir = "";
             for (int i = 0; i < tmpFileName.GetLength(0) - 1; i++)
             {
-                tmpDir += tmpFileName[i] + @"\";
+                tmpDir += tmpFileName[i] + Path.DirectorySeparatorChar;
             }
             return tmpDir;
         }
