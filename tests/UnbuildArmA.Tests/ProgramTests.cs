@@ -96,6 +96,7 @@ namespace UnbuildArmA.Tests
             Assert.Equal(config, File.ReadAllText(Path.Combine(addon, "config.cpp")));
             Assert.Equal(config, File.ReadAllText(Path.Combine(addon, "sub", "x.rvmat")));
             Assert.Equal("hint \"x\";", File.ReadAllText(Path.Combine(addon, "script.sqf")));
+            Assert.Equal("class A{};", File.ReadAllText(Path.Combine(addon, "plain.cpp")));
             Assert.False(File.Exists(Path.Combine(addon, "model.p3d")));
             Assert.False(Directory.Exists(Path.Combine(addons, "test")));
             Assert.True(File.Exists(Path.Combine(addons, "test.pbo")));
@@ -123,7 +124,7 @@ namespace UnbuildArmA.Tests
             Assert.False(Directory.Exists(Path.Combine(root, "escape")));
         }
 
-        // A PBO holding a rapified config.bin and sub\x.rvmat, a plain script.sqf and a model.p3d
+        // A PBO holding a rapified config.bin and sub\x.rvmat, a plain script.sqf and plain.cpp, and a model.p3d
         void writePbo(string name, string prefix)
         {
             var rap = new MemoryStream();
@@ -143,7 +144,7 @@ namespace UnbuildArmA.Tests
             w.Write((byte)0); text("a"); w.Write((byte)2); w.Write(2); w.Write((byte)3); w.Write((byte)1); w.Write((byte)1); w.Write(0.5f);
             rap.Position = offset; w.Write(body);
 
-            var files = new[] { ("config.bin", rap.ToArray()), ("sub\\x.rvmat", rap.ToArray()), ("script.sqf", Encoding.ASCII.GetBytes("hint \"x\";")), ("model.p3d", new byte[] { 1, 2 }) };
+            var files = new[] { ("config.bin", rap.ToArray()), ("sub\\x.rvmat", rap.ToArray()), ("script.sqf", Encoding.ASCII.GetBytes("hint \"x\";")), ("plain.cpp", Encoding.ASCII.GetBytes("class A{};")), ("model.p3d", new byte[] { 1, 2 }) };
             w = new BinaryWriter(File.Create(Path.Combine(addons, name + ".pbo")));
             text(""); w.Write(0x56657273); w.Write(new byte[16]);
             text("prefix"); text(prefix); text("");

@@ -89,13 +89,13 @@ namespace UnbuildArmA
         static string getWorkDir()
         {
             RegistryKey rkey = Registry.LocalMachine;
-            rkey = rkey.OpenSubKey("SOFTWARE", true);
+            rkey = rkey.OpenSubKey("SOFTWARE");
             if (in_array(rkey.GetSubKeyNames(), "Bohemia Interactive Studio"))
             {
-                rkey = rkey.OpenSubKey("Bohemia Interactive Studio", true);
+                rkey = rkey.OpenSubKey("Bohemia Interactive Studio");
                 if (in_array(rkey.GetSubKeyNames(), "BI's Tools drive"))
                 {
-                    rkey = rkey.OpenSubKey("BI's Tools drive", true);
+                    rkey = rkey.OpenSubKey("BI's Tools drive");
 
                     Console.WriteLine("Tools directory found at: " + rkey.GetValue("MAIN").ToString());
                     return rkey.GetValue("MAIN").ToString();
@@ -110,13 +110,13 @@ namespace UnbuildArmA
         static string getArmADir()
         {
             RegistryKey rkey = Registry.LocalMachine;
-            rkey = rkey.OpenSubKey("SOFTWARE", true);
+            rkey = rkey.OpenSubKey("SOFTWARE");
             if (in_array(rkey.GetSubKeyNames(), "Bohemia Interactive Studio"))
             {
-                rkey = rkey.OpenSubKey("Bohemia Interactive Studio", true);
+                rkey = rkey.OpenSubKey("Bohemia Interactive Studio");
                 if (in_array(rkey.GetSubKeyNames(), "ArmA"))
                 {
-                    rkey = rkey.OpenSubKey("ArmA", true);
+                    rkey = rkey.OpenSubKey("ArmA");
 
                     Console.WriteLine("ArmA directory found at: " + rkey.GetValue("MAIN").ToString());
                     return rkey.GetValue("MAIN").ToString();
@@ -207,7 +207,7 @@ namespace UnbuildArmA
                     rapper.Start();
                     rapper.WaitForExit();
 
-                    if (File.Exists(fileDir + fileMName + ".cpp") == true)
+                    if (filetype.ToLower() != "cpp" && File.Exists(fileDir + fileMName + ".cpp") == true)
                     {
                         File.Delete(fname);
 
