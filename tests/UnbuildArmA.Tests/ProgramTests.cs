@@ -21,12 +21,12 @@ namespace UnbuildArmA.Tests
             registry = Path.Combine(root, "registry");
             Directory.CreateDirectory(addons);
             Directory.CreateDirectory(work);
-            string bin = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(bin, "UnbuildArmA.slnx")))
+            string repo = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(repo, "UnbuildArmA.slnx")))
             {
-                bin = Path.GetDirectoryName(bin.TrimEnd(Path.DirectorySeparatorChar));
+                repo = Path.GetDirectoryName(repo.TrimEnd(Path.DirectorySeparatorChar));
             }
-            foreach (string file in Directory.GetFiles(Path.Combine(bin, "bin")))
+            foreach (string file in Directory.GetFiles(Path.Combine(repo, "bin")))
             {
                 File.Copy(file, Path.Combine(work, Path.GetFileName(file)));
             }
